@@ -17,20 +17,16 @@ namespace VALTADEX.Build.Task.Android
             process.StartInfo.Arguments = string.Format("\"{0}\" \"{1}\"", inputFileName, outputFileName);
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.CreateNoWindow = true;
-            process.EnableRaisingEvents = true;
-            process.Exited += (sender, e) =>
-            {
-                if (process.ExitCode != 0)
-                {
-                    throw new Exception(string.Format("SVG converting faield (exit code {0})", process.ExitCode));
-                }
-            };
             if (!process.Start())
             {
                 throw new Exception("Failed to convert SVG file");
             }
 
             process.WaitForExit();
+            if (process.ExitCode != 0)
+            {
+                throw new Exception(string.Format("SVG converting faield (exit code {0})", process.ExitCode));
+            }
         }
 
         /// <summary>

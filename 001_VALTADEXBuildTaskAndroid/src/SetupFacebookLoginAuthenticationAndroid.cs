@@ -146,7 +146,7 @@ namespace VALTADEX.Build.Task.Android
         {
             XMLExtensions.AddOrSetStringValue(root, "facebook_app_name", AppName);
             XMLExtensions.AddOrSetStringValue(root, "facebook_app_id", AppId);
-            XMLExtensions.AddOrSetStringValue(root, "fb_login_protocol_scheme", "fb1234");
+            XMLExtensions.AddOrSetStringValue(root, "fb_login_protocol_scheme", "fb" + AppId);
             XMLExtensions.AddOrSetStringValue(root, "facebook_client_token", ClientToken);
         }
     }

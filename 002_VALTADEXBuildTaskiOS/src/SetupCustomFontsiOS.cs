@@ -30,7 +30,7 @@ namespace VALTADEX.Build.Task.iOS
         {
             try
             {
-                var configFileName = Path.Combine(ProjectDirectory, "Assets\\config-ios.json");
+                var configFileName = Path.Combine(ProjectDirectory, "Assets", "config-ios.json");
                 var fonts = GetFontList(configFileName);
 
                 // With no font assets the plist is not rewritten at all.

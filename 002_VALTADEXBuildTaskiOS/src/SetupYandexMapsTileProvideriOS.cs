@@ -50,6 +50,18 @@ namespace VALTADEX.Build.Task.iOS
     internal static class NSClassesExtensions
     {
         /// <summary>
+        /// Gets the value stored under key when it is a T; false when the key is missing or holds
+        /// another type.
+        /// </summary>
+        public static bool TryGetValue<T>(this NSDictionary dict, string key, out T value) where T : NSObject
+        {
+            NSObject obj;
+            dict.TryGetValue(key, out obj);
+            value = obj as T;
+            return value != null;
+        }
+
+        /// <summary>
         /// Removes an existing entry first so that Add never meets a duplicate key; the value is
         /// replaced either way.
         /// </summary>
@@ -82,7 +94,7 @@ namespace VALTADEX.Build.Task.iOS
 
         public static void AddIfNotExists(this NSArray array, object value)
         {
-            if (Array.Exists(array.GetArray(), s => s.Equals(value)) == false)
+            if (Array.Exists(array.GetArray(), s => s.Equals(NSObject.Wrap(value))) == false)
                 array.Add(value);
         }
 
@@ -96,7 +108,7 @@ namespace VALTADEX.Build.Task.iOS
             var index = Array.FindIndex(array.GetArray(), match);
             if (index >= 0)
             {
-                if (array[index].Equals(value))
+                if (array[index].Equals(NSObject.Wrap(value)))
                     return;
 
                 array.RemoveAt(index);
