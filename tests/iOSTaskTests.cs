@@ -94,6 +94,20 @@ namespace VALTADEX.Build.Task.Tests
         }
 
         [Fact]
+        public void VKLogin_RenamesExistingUrlTypeWithVkIconFirst()
+        {
+            File.WriteAllText(plist, "<plist version=\"1.0\"><dict><key>CFBundleURLTypes</key><array><dict>" +
+                "<key>CFBundleURLIconFile</key><string>vk-icon</string><key>CFBundleURLName</key><string>vk111</string>" +
+                "</dict></array></dict></plist>");
+
+            Assert.True(Run(new SetupVKLoginAuthenticationiOS { InfoPList = plist, AppId = "777" }), string.Join("\n", Engine.Errors));
+
+            var urlType = (NSDictionary)((NSArray)Read()["CFBundleURLTypes"]).Single();
+            Assert.Equal("vk777", urlType["CFBundleURLName"].ToString());
+            Assert.Equal(new[] { "vk777" }, Strings(urlType["CFBundleURLSchemes"]));
+        }
+
+        [Fact]
         public void FacebookAndVKLogin_RepeatedRunsAddNoDuplicates()
         {
             void RunAll()
@@ -138,6 +152,9 @@ namespace VALTADEX.Build.Task.Tests
             var dict = Read();
             Assert.False(dict.ContainsKey("UIUserInterfaceStyle"));
             Assert.True(((NSNumber)dict["VALTADEXIsDarkThemeSupported"]).ToBool());
+
+            Assert.True(Run(new SetupThemesiOS { InfoPList = plist, EnabledDarkTheme = false }));
+            Assert.False(((NSNumber)Read()["VALTADEXIsDarkThemeSupported"]).ToBool());
         }
 
         [Fact]

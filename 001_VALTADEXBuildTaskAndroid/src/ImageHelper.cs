@@ -12,20 +12,22 @@ namespace VALTADEX.Build.Task.Android
         /// </summary>
         static void ConvertSVGToVectorDrawable(string converterDir, string inputFileName, string outputFileName)
         {
-            Process process = new Process();
-            process.StartInfo.FileName = Path.Combine(converterDir, "SVGToVectorDrawable.exe");
-            process.StartInfo.Arguments = string.Format("\"{0}\" \"{1}\"", inputFileName, outputFileName);
-            process.StartInfo.UseShellExecute = false;
-            process.StartInfo.CreateNoWindow = true;
-            if (!process.Start())
+            using (Process process = new Process())
             {
-                throw new Exception("Failed to convert SVG file");
-            }
+                process.StartInfo.FileName = Path.Combine(converterDir, "SVGToVectorDrawable.exe");
+                process.StartInfo.Arguments = string.Format("\"{0}\" \"{1}\"", inputFileName, outputFileName);
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.CreateNoWindow = true;
+                if (!process.Start())
+                {
+                    throw new Exception("Failed to convert SVG file");
+                }
 
-            process.WaitForExit();
-            if (process.ExitCode != 0)
-            {
-                throw new Exception(string.Format("SVG converting faield (exit code {0})", process.ExitCode));
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new Exception(string.Format("SVG converting faield (exit code {0})", process.ExitCode));
+                }
             }
         }
 

@@ -49,6 +49,7 @@ namespace VALTADEX.Build.Task.iOS
                 else
                 {
                     dictInfoPList.AddOrSetValue(KeyUIUserInterfaceStyle, UIUserInterfaceStyleLight);
+                    dictInfoPList.AddOrSetValue(KeyVALTADEXIsDarkThemeSupported, false);
                 }
 
                 // A null name leaves any earlier value in the plist unchanged.

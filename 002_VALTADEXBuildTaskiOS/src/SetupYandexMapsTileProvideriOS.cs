@@ -75,8 +75,8 @@ namespace VALTADEX.Build.Task.iOS
 
 
         /// <summary>
-        /// Removes the first entry whose value matches, whatever its key, then adds under the given
-        /// key. Only one match is removed, because the loop breaks before the collection is changed
+        /// Removes the first entry whose value matches, whatever its key, then sets the value under the
+        /// given key. Only one match is removed, because the loop breaks before the collection is changed
         /// again.
         /// </summary>
         public static void AddOrSetValue(this NSDictionary dict, string key, object value, Predicate<object> match)
@@ -89,7 +89,7 @@ namespace VALTADEX.Build.Task.iOS
                     break;
                 }
             }
-            dict.Add(key, value);
+            dict.AddOrSetValue(key, value);
         }
 
         public static void AddIfNotExists(this NSArray array, object value)
