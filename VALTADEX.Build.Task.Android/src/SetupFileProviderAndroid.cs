@@ -43,7 +43,7 @@ namespace VALTADEX.Build.Task.Android
         private void SetupProviderPathsFile()
         {
             string fileName = Path.Combine(InputDir, "provider_paths.xml");
-            XMLExtensions.SetupAndroidSupportFile(fileName, "paths", FillOutStrings);
+            XMLExtensions.SetupAndroidSupportFile(fileName, "paths", FillOutPaths);
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace VALTADEX.Build.Task.Android
         /// One entry per location type, each under a fixed name. The names must stay unique within
         /// the file.
         /// </summary>
-        private void FillOutStrings(System.Xml.XmlElement root)
+        private void FillOutPaths(System.Xml.XmlElement root)
         {
             AddDefaultPathIfNotExist(root, "files-path", "internal_private_files");
             AddDefaultPathIfNotExist(root, "cache-path", "internal_cache_files");
